@@ -141,7 +141,7 @@ public static class ResendCommand
                     continue;
                 }
 
-                bool sent = await ShiftReportEmailHelper.SendEmailWithAttachmentAsync(attachment, shift, report.Key, logger, sendSettings.ApiKey, emailFrom, recipients, bcc, sendSettings.RelayUrl, resend: true, firstSentAt: firstSentAt);
+                bool sent = await ShiftReportEmailHelper.SendEmailWithAttachmentAsync(attachment, shift, report.Key, logger, sendSettings.ApiKey, emailFrom, recipients, bcc, sendSettings.RelayUrl, resend: true, firstSentAtUtc: firstSentAt);
                 if (!sent)
                 {
                     failures++;
