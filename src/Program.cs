@@ -33,6 +33,7 @@ try
     // arguments builds a host that has nothing to do.
     if (WindowsServiceHelpers.IsWindowsService())
     {
+        builder.Services.AddWindowsService();
         builder.Services.AddHostedService<Worker>();
     }
 
