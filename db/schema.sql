@@ -27,12 +27,12 @@ CREATE TABLE mes.shifts (
 -- Without ShiftId: the shift running now. With it: that shift. PreviousShiftId is the shift that
 -- started last before it (0 when there is none).
 CREATE FUNCTION mes.getshiftbyparameters(shiftid integer DEFAULT NULL)
-RETURNS TABLE ("PreviousShiftId" integer, "CurrentShiftId" integer, "CurrentProductionDate" timestamp,
+RETURNS TABLE ("PreviousShiftId" integer, "CurrentProductionDate" timestamp,
                "CurrentStart" timestamptz, "CurrentEnd" timestamptz, "CurrentShift" text, "CurrentCrew" text)
 LANGUAGE sql STABLE AS $$
     SELECT COALESCE((SELECT p.shiftid FROM mes.shifts p WHERE p.shiftstart < s.shiftstart
                      ORDER BY p.shiftstart DESC LIMIT 1), 0),
-           s.shiftid, s.productiondate::timestamp, s.shiftstart, s.shiftend, s.shift, s.crew
+           s.productiondate::timestamp, s.shiftstart, s.shiftend, s.shift, s.crew
     FROM mes.shifts s
     WHERE CASE WHEN $1 IS NULL THEN s.shiftstart <= now() AND now() < s.shiftend
                ELSE s.shiftid = $1 END

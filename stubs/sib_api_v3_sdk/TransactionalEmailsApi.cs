@@ -29,7 +29,6 @@ public class TransactionalEmailsApi(Configuration configuration)
         {
             request.Headers.Add(header, value);
         }
-        request.Headers.Accept.ParseAdd("application/json");
 
         using var response = await HttpClient.SendAsync(request);
         string body = await response.Content.ReadAsStringAsync();
