@@ -55,13 +55,14 @@ try
 catch (Exception ex)
 {
     Log.Fatal(ex, "Application terminated unexpectedly");
+    return 1;
 }
 finally
 {
     Log.CloseAndFlush();
 }
 
-// Reached after normal service shutdown and after a fatal error, so both exit with 0.
+// Reached after normal service shutdown, which exits with 0; a fatal error exits with 1 above.
 return 0;
 
 static async Task<int> RunCliAsync(IServiceProvider services, string[] args, ILogger<Program> logger)

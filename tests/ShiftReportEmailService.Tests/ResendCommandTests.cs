@@ -100,4 +100,13 @@ public class ResendCommandTests
         Assert.Contains("Unknown argument 'sendnow'", output);
         Assert.Contains("ShiftReportEmailService.exe resend <ShiftId> [more...]", output);
     }
+
+    [Fact]
+    public void MissingAppSettings_LogsTheFatalErrorAndExitsOne()
+    {
+        var (exitCode, output, _) = Run(null, "resend", "2001");
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Application terminated unexpectedly", output);
+    }
 }

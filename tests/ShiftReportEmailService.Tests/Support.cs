@@ -137,12 +137,15 @@ internal static class Env
 
     /// <summary>
     /// Runs the built program as a user does, in a new working directory that holds the given
-    /// appsettings.json; returns the exit code, what it printed, and the directory.
+    /// appsettings.json, or none when it is null; returns the exit code, what it printed, and the directory.
     /// </summary>
-    public static (int ExitCode, string Output, string WorkDir) Run(string settings, params string[] args)
+    public static (int ExitCode, string Output, string WorkDir) Run(string? settings, params string[] args)
     {
         string workDir = Directory.CreateTempSubdirectory("shift-report-cli-").FullName;
-        File.WriteAllText(Path.Combine(workDir, "appsettings.json"), settings);
+        if (settings != null)
+        {
+            File.WriteAllText(Path.Combine(workDir, "appsettings.json"), settings);
+        }
 
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppDir, "ShiftReportEmailService.dll"));
