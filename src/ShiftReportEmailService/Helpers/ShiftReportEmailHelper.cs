@@ -546,5 +546,5 @@ public static class ShiftReportEmailHelper
 
     // "EST" or "EDT" depending on whether daylight saving is in effect at the given instant.
     private static string EasternAbbreviation(TimeZoneInfo zone, DateTime utc)
-        => zone.IsDaylightSavingTime(utc) ? "EDT" : "EST";
+        => zone.IsDaylightSavingTime(DateTime.SpecifyKind(utc, DateTimeKind.Utc)) ? "EDT" : "EST";
 }

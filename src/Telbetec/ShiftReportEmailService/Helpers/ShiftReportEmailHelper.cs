@@ -442,6 +442,6 @@ public static class ShiftReportEmailHelper
     {
         // The abbreviation is decided at the send instant, so a report sent in summer shows EDT
         // even if it is read in winter.
-        return zone.IsDaylightSavingTime(utc) ? "EDT" : "EST";
+        return zone.IsDaylightSavingTime(DateTime.SpecifyKind(utc, DateTimeKind.Utc)) ? "EDT" : "EST";
     }
 }
