@@ -21,7 +21,7 @@ public class TransactionalEmailsApi(Configuration configuration)
     /// </summary>
     public async Task<CreateSmtpEmail> SendTransacEmailAsync(SendSmtpEmail sendSmtpEmail)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"{configuration.BasePath.TrimEnd('/')}/smtp/email")
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"{configuration.BasePath}/smtp/email")
         {
             Content = JsonContent.Create(sendSmtpEmail, options: Json)
         };
