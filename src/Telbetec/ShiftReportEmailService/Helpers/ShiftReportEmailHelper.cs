@@ -355,8 +355,8 @@ public static class ShiftReportEmailHelper
             var estZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
             // ConvertTimeFromUtc treats both shift times as UTC; the results are Eastern local
             // time and are shown as "ET".
-            var currentStartUtcTime = TimeZoneInfo.ConvertTimeFromUtc(shiftInfo.CurrentStart, estZone);
-            var currentEndUtcTime = TimeZoneInfo.ConvertTimeFromUtc(shiftInfo.CurrentEnd, estZone);
+            var currentStartEasternTime = TimeZoneInfo.ConvertTimeFromUtc(shiftInfo.CurrentStart, estZone);
+            var currentEndEasternTime = TimeZoneInfo.ConvertTimeFromUtc(shiftInfo.CurrentEnd, estZone);
             // Any code other than "N", including an empty one, is shown as Day.
             var shiftLabel = shiftInfo.CurrentShift == "N" ? "Night" : "Day";
 
@@ -367,7 +367,7 @@ public static class ShiftReportEmailHelper
             // Bold headline with the day name, followed by the shift window on its own line.
             var friendlyDate = $"{reportKey} Shift Report - {shiftInfo.CurrentProductionDate:dddd, MMMM d} - {shiftLabel} - Crew {shiftInfo.CurrentCrew}";
             var autoLine = $"<p style=\"margin: 0 0 4px 0; font-size: 16px; font-weight: bold;\">{friendlyDate}</p>" +
-                           $"<p style=\"margin: 0; color: #4a4a4a; font-size: 14px; font-weight: normal;\">generated automatically for {currentStartUtcTime:MM/dd/yyyy HH:mm} - {currentEndUtcTime:MM/dd/yyyy HH:mm} ET.</p>";
+                           $"<p style=\"margin: 0; color: #4a4a4a; font-size: 14px; font-weight: normal;\">generated automatically for {currentStartEasternTime:MM/dd/yyyy HH:mm} - {currentEndEasternTime:MM/dd/yyyy HH:mm} ET.</p>";
             var htmlContent = $"<html><body>{autoLine}</body></html>";
             // The plain-text body keeps the raw shift and crew codes, as in the attachment name,
             // for example "2024-01-05 N-B" style.
