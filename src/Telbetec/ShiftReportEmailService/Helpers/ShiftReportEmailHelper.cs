@@ -32,10 +32,7 @@ public static class ShiftReportEmailHelper
 
             // The execution call is synchronous, so it runs on the thread pool and the caller's
             // thread is not blocked while the database answers.
-            var response = await Task.Run(() =>
-            {
-                return executionService.ExecuteWithoutUser(request);
-            });
+            var response = await Task.Run(() => executionService.ExecuteWithoutUser(request));
 
             if (response.Tables.Count > 0)
             {
